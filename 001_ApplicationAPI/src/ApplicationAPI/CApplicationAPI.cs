@@ -1511,10 +1511,9 @@ namespace ApplicationAPI
 			IntPtr strError = AllocMemory(244);
 
 			nSpeedLimit = 0;
-			// Unlike the other wrappers, this one never reads Error back, so the caller always
-			// receives a default SError.
 			int res = GetCurrentSpeedLimit(ref strError, ref nSpeedLimit, dwMaxTime);
 
+			Error.ReadUnmanaged(strError);
 			FreeMemory(strError);
 
 			return res;
