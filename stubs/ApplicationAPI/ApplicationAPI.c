@@ -257,11 +257,18 @@ void reset_event2(void)
 
 static int connected;
 
+/* A list of fixed-size items: raw records as received, names, ids or positions. */
+typedef struct { char *data; int count; size_t size; } list;
+
+typedef struct { u16 name[120]; list points; } itinerary;
+
 static struct
 {
 	SChangeOption options;
 	int external_gps, has_fix;
 	SGpsPosition fix;
+	list favorites, history, pois, categories, itineraries, bitmaps, route;
+	int last_bitmap;
 } app;
 
 #define REQUIRE_RUNNING(err) if (!connected) return fail(err, E_NOT_RUNNING, "application is not running")
@@ -274,6 +281,41 @@ static void set_default_options(void)
 	u16setc(app.options.strLanguage, 86, "English");
 }
 
+static void *at(list *l, int i)
+{
+	return l->data + (size_t)i * l->size;
+}
+
+static void insert(list *l, int i, const void *item)
+{
+	l->data = realloc(l->data, (l->count + 1) * l->size);
+	memmove(at(l, i + 1), at(l, i), (l->count - i) * l->size);
+	memcpy(at(l, i), item, l->size);
+	l->count++;
+}
+
+static void erase(list *l, int i)
+{
+	memmove(at(l, i), at(l, i + 1), (l->count - i - 1) * l->size);
+	l->count--;
+}
+
+static void clear(list *l)
+{
+	free(l->data);
+	l->data = NULL;
+	l->count = 0;
+}
+
+static void forget_places(void)
+{
+	for (int i = 0; i < app.itineraries.count; i++)
+		clear(&((itinerary *)at(&app.itineraries, i))->points);
+	list *lists[] = { &app.favorites, &app.history, &app.pois, &app.categories, &app.itineraries, &app.bitmaps, &app.route };
+	for (size_t i = 0; i < sizeof lists / sizeof *lists; i++)
+		clear(lists[i]);
+}
+
 /* Starts the application afresh: no pending events, the default state. */
 static int start(u16 **path)
 {
@@ -283,7 +325,14 @@ static int start(u16 **path)
 	while (drop_event())
 		;
 	pthread_mutex_unlock(&events_lock);
+	forget_places();
 	memset(&app, 0, sizeof app);
+	app.favorites.size = app.pois.size = sizeof(SPoi);
+	app.history.size = sizeof(SHistoryRecord);
+	app.categories.size = sizeof(u16[60]);
+	app.itineraries.size = sizeof(itinerary);
+	app.bitmaps.size = sizeof(int);
+	app.route.size = sizeof(LONGPOSITION);
 	set_default_options();
 	connected = 1;
 	return 1;
@@ -291,13 +340,11 @@ static int start(u16 **path)
 
 int init_api2(u16 **strPath, void **pfnHandler, int nLeft, int nTop, int nWidth, int nHeight)
 {
-	(void)pfnHandler, (void)nLeft, (void)nTop, (void)nWidth, (void)nHeight;
 	return start(strPath);
 }
 
 int run_drive2(u16 **strPath, int nLeft, int nTop, int nWidth, int nHeight)
 {
-	(void)nLeft, (void)nTop, (void)nWidth, (void)nHeight;
 	return start(strPath);
 }
 
@@ -309,13 +356,11 @@ int close_api2(void)
 
 int IsApplicationRunning2(int MaxTime)
 {
-	(void)MaxTime;
 	return connected;
 }
 
 int EndApplication2(SError **err, int MaxTime)
 {
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	connected = 0;
 	raise_event(EVENT_EXIT, no_text);
@@ -324,7 +369,6 @@ int EndApplication2(SError **err, int MaxTime)
 
 int BringDriveToForeground2(SError **err, int MaxTime)
 {
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	say("brings its window to the foreground");
 	return ok(err);
@@ -332,7 +376,6 @@ int BringDriveToForeground2(SError **err, int MaxTime)
 
 int BringDriveToBackground2(SError **err, int MaxTime)
 {
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	say("sends its window to the background");
 	return ok(err);
@@ -340,7 +383,6 @@ int BringDriveToBackground2(SError **err, int MaxTime)
 
 int ChangeAppRectangle2(SError **err, int nLeft, int nTop, int nWidth, int nHeight, int MaxTime)
 {
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	say("moves its window to (%d, %d), %d x %d", nLeft, nTop, nWidth, nHeight);
 	return ok(err);
@@ -351,7 +393,6 @@ int ChangeAppRectangle2(SError **err, int nLeft, int nTop, int nWidth, int nHeig
 int GpsSwitchOn2(SError **err, u16 **lpszPort, int dwBaudRate, int bSwitchOn, int dwMaxTime)
 {
 	char port[256];
-	(void)dwMaxTime;
 	REQUIRE_RUNNING(err);
 	if (bSwitchOn && !(*lpszPort)[0])
 		return fail(err, E_ARGUMENT, "empty GPS port");
@@ -369,13 +410,11 @@ static int set_external_gps(SError **err, int on)
 
 int EnableExternalGpsInput2(SError **err, int MaxTime)
 {
-	(void)MaxTime;
 	return set_external_gps(err, 1);
 }
 
 int DisableExternalGpsInput2(SError **err, int MaxTime)
 {
-	(void)MaxTime;
 	return set_external_gps(err, 0);
 }
 
@@ -438,7 +477,6 @@ int SendGpsData2(u16 **lpszData, int nSize)
 
 int GetActualGpsPosition2(SError **err, SGpsPosition **GpsPosition, int bSatellitesInfo, int MaxTime)
 {
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	if (!app.has_fix)
 		return fail(err, E_STATE, "no GPS fix");
@@ -450,7 +488,6 @@ int GetActualGpsPosition2(SError **err, SGpsPosition **GpsPosition, int bSatelli
 
 int GetCurrentSpeedLimit2(SError **err, int *nSpeedLimit, int dwMaxTime)
 {
-	(void)dwMaxTime;
 	REQUIRE_RUNNING(err);
 	if (!app.has_fix)
 		return fail(err, E_STATE, "no GPS fix");
@@ -463,7 +500,6 @@ int GetCurrentSpeedLimit2(SError **err, int *nSpeedLimit, int dwMaxTime)
 int ChangeApplicationOptions2(SError **err, SChangeOption **ChangeOption, int MaxTime)
 {
 	SChangeOption *o = *ChangeOption;
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	app.options.bAvoidMotorways = o->bAvoidMotorways != 0;
 	app.options.bAvoidTollRoads = o->bAvoidTollRoads != 0;
@@ -479,7 +515,6 @@ int ChangeApplicationOptions2(SError **err, SChangeOption **ChangeOption, int Ma
 
 int SetDefaultValues2(SError **err, int MaxTime)
 {
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	set_default_options();
 	return ok(err);
@@ -488,7 +523,6 @@ int SetDefaultValues2(SError **err, int MaxTime)
 int SwitchMap2(SError **err, u16 **strLoadPath, int MaxTime)
 {
 	char path[1024];
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	if (!(*strLoadPath)[0])
 		return fail(err, E_ARGUMENT, "empty map path");
@@ -502,7 +536,6 @@ int ShowMessage2(SError **err, u16 **strMessage, int nButtons, int bWaitForFeedb
 	int *nUserFeedback, int MaxTime)
 {
 	char text[2048];
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	say("shows the message \"%s\" (buttons %d, wait %d, show %d)", utf8(*strMessage, text, sizeof text),
 		nButtons, bWaitForFeedback, bShowApplication);
@@ -514,7 +547,6 @@ int ShowMessage2(SError **err, u16 **strMessage, int nButtons, int bWaitForFeedb
 int FlashMessage2(SError **err, u16 **strMessage, int bShowApplication, int MaxTime)
 {
 	char text[2048];
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	say("flashes the message \"%s\" (show %d)", utf8(*strMessage, text, sizeof text), bShowApplication);
 	return ok(err);
@@ -522,7 +554,6 @@ int FlashMessage2(SError **err, u16 **strMessage, int bShowApplication, int MaxT
 
 int OnMenuCommand2(SError **err, int nID, int nSubID, int bShowApplication, int MaxTime)
 {
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	say("runs the menu command %d/%d (show %d)", nID, nSubID, bShowApplication);
 	return ok(err);
@@ -534,7 +565,6 @@ int GetUniqueDeviceId2(SError **err, u16 *strDeviceID, int MaxTime)
 {
 	char id[1024] = "";
 	FILE *f;
-	(void)MaxTime;
 	REQUIRE_RUNNING(err);
 	f = fopen("/etc/machine-id", "r");
 	if (f)
@@ -570,4 +600,592 @@ void MetersToWorldDegree2(LONGPOSITION *MetersCoord)
 	double lon = MetersCoord->lX / MERCATOR_RADIUS, lat = 2 * atan(exp(MetersCoord->lY / MERCATOR_RADIUS)) - M_PI / 2;
 	MetersCoord->lX = (int32_t)lround(lon / RADIANS);
 	MetersCoord->lY = (int32_t)lround(lat / RADIANS);
+}
+
+/* Places: favorites, POIs, history and itinerary points, kept as the raw records received. */
+
+typedef struct { const LONGPOSITION *pos; const u16 *name, *address; } place;
+
+static void add_places(place *p, int *n, list *l, size_t name, size_t address)
+{
+	for (int i = 0; i < l->count; i++)
+	{
+		char *r = at(l, i);
+		p[(*n)++] = (place){ (LONGPOSITION *)r, (u16 *)(r + name), (u16 *)(r + address) };
+	}
+}
+
+static place *known_places(int *n)
+{
+	int total = app.favorites.count + app.pois.count + app.history.count;
+	for (int i = 0; i < app.itineraries.count; i++)
+		total += ((itinerary *)at(&app.itineraries, i))->points.count;
+	place *p = malloc((total + 1) * sizeof *p);
+	*n = 0;
+	add_places(p, n, &app.favorites, offsetof(SPoi, strName), offsetof(SPoi, strAddress));
+	add_places(p, n, &app.pois, offsetof(SPoi, strName), offsetof(SPoi, strAddress));
+	add_places(p, n, &app.history, offsetof(SHistoryRecord, strName), offsetof(SHistoryRecord, strAddress));
+	for (int i = 0; i < app.itineraries.count; i++)
+		add_places(p, n, &((itinerary *)at(&app.itineraries, i))->points, offsetof(SStopOffPoint, strName),
+			offsetof(SStopOffPoint, strAddress));
+	return p;
+}
+
+static const u16 *label(const u16 *name, const u16 *address)
+{
+	return address[0] ? address : name;
+}
+
+/* The great-circle distance in metres. */
+static double distance(LONGPOSITION a, LONGPOSITION b)
+{
+	double dlat = (b.lY - a.lY) * RADIANS, dlon = (b.lX - a.lX) * RADIANS;
+	double h = pow(sin(dlat / 2), 2) + cos(a.lY * RADIANS) * cos(b.lY * RADIANS) * pow(sin(dlon / 2), 2);
+	return 2 * 6371000.0 * asin(sqrt(h));
+}
+
+/* A position written as 48.14816 N, 17.10674 E. */
+static void format_position(LONGPOSITION p, u16 *out, size_t cap)
+{
+	char s[64];
+	snprintf(s, sizeof s, "%d.%05d %c, %d.%05d %c", abs(p.lY) / 100000, abs(p.lY) % 100000, p.lY < 0 ? 'S' : 'N',
+		abs(p.lX) / 100000, abs(p.lX) % 100000, p.lX < 0 ? 'W' : 'E');
+	u16setc(out, cap, s);
+}
+
+static int parse_position(const u16 *text, LONGPOSITION *pos)
+{
+	char s[128], ns, ew;
+	double lat, lon;
+	int end = 0;
+	utf8(text, s, sizeof s);
+	if (sscanf(s, "%lf %c, %lf %c%n", &lat, &ns, &lon, &ew, &end) != 4 || s[end] || (ns != 'N' && ns != 'S')
+		|| (ew != 'E' && ew != 'W'))
+		return 0;
+	pos->lY = (int32_t)lround((ns == 'S' ? -lat : lat) * 100000);
+	pos->lX = (int32_t)lround((ew == 'W' ? -lon : lon) * 100000);
+	return 1;
+}
+
+/* The address, else the name, of the nearest known place within 50 m, else the position itself. */
+static void address_at(LONGPOSITION pos, u16 *out, size_t cap)
+{
+	int n;
+	place *p = known_places(&n);
+	const place *best = NULL;
+	double nearest = 50;
+	for (int i = 0; i < n; i++)
+	{
+		double d = distance(pos, *p[i].pos);
+		if (label(p[i].name, p[i].address)[0] && d <= nearest)
+			best = &p[i], nearest = d;
+	}
+	if (best)
+		u16set(out, cap, label(best->name, best->address));
+	else
+		format_position(pos, out, cap);
+	free(p);
+}
+
+/* Fills a record's empty address; the record starts with its LONGPOSITION. */
+static void fill_address(void *record, u16 *address)
+{
+	if (!address[0])
+		address_at(*(LONGPOSITION *)record, address, 120);
+}
+
+static u16 lower(u16 c)
+{
+	return c >= 'A' && c <= 'Z' ? c + ('a' - 'A') : c;
+}
+
+static int matches(const u16 *value, const u16 *text, int whole)
+{
+	if (!text[0])
+		return 0;
+	for (; *text; value++, text++)
+		if (!*value || lower(*value) != lower(*text))
+			return 0;
+	return !whole || !*value;
+}
+
+/* Known places whose name or address matches the text, case-insensitively, whole or as a prefix,
+ * as way points holding their address, else their name; the coordinate form matches its position. */
+static SWayPoint *find_places(const u16 *text, int whole, int *count)
+{
+	int n;
+	place *p = known_places(&n);
+	SWayPoint *found = calloc(n + 1, sizeof *found);
+	*count = 0;
+	if (parse_position(text, &found[0].Location))
+		format_position(found[(*count)++].Location, found[0].strAddress, 120);
+	for (int i = 0; i < n; i++)
+		if (matches(p[i].name, text, whole) || matches(p[i].address, text, whole))
+		{
+			found[*count].Location = *p[i].pos;
+			u16set(found[(*count)++].strAddress, 120, label(p[i].name, p[i].address));
+		}
+	free(p);
+	return found;
+}
+
+static int find_first(SError **err, const u16 *text, int whole, SWayPoint *first)
+{
+	int n;
+	SWayPoint *found = find_places(text, whole, &n);
+	if (n)
+		*first = found[0];
+	free(found);
+	return n ? ok(err) : fail(err, E_NOT_FOUND, "address not found");
+}
+
+/* Hands records out in memory from AllocMemory, which the wrapper frees; fills empty addresses when
+ * asked. */
+static int hand_out(SError **err, const void *items, int count, size_t size, size_t address, int search,
+	void **out, int *n)
+{
+	char *records = count > 0 ? AllocMemory((int)(count * size)) : NULL;
+	if (records)
+		memcpy(records, items, count * size);
+	for (int i = 0; search && i < count; i++)
+		fill_address(records + i * size, (u16 *)(records + i * size + address));
+	*out = records;
+	*n = count;
+	return ok(err);
+}
+
+/* Favorites */
+
+int AddStopOffPointsToFavorites2(SError **err, SPoi **StopOffPoint, int MaxTime)
+{
+	SPoi *poi = *StopOffPoint;
+	REQUIRE_RUNNING(err);
+	if (!poi->strName[0])
+		return fail(err, E_ARGUMENT, "empty name");
+	fill_address(poi, poi->strAddress);
+	insert(&app.favorites, app.favorites.count, poi);
+	return ok(err);
+}
+
+int GetFavoritesList2(SError **err, void **FavoriteArr, int *nSize, int bSearchAddress, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	return hand_out(err, app.favorites.data, app.favorites.count, sizeof(SPoi), offsetof(SPoi, strAddress),
+		bSearchAddress, FavoriteArr, nSize);
+}
+
+int RemoveFavoriteFromList2(SError **err, SPoi **Favorite, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	for (int i = 0; i < app.favorites.count; i++)
+		if (u16eq(((SPoi *)at(&app.favorites, i))->strName, (*Favorite)->strName))
+		{
+			erase(&app.favorites, i);
+			return ok(err);
+		}
+	return fail(err, E_NOT_FOUND, "unknown favorite");
+}
+
+/* History, newest first */
+
+int AddStopOffPointToHistory2(SError **err, SHistoryRecord **StopOffPoint, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	insert(&app.history, 0, *StopOffPoint);
+	return ok(err);
+}
+
+int GetHistoryList2(SError **err, void **HistoryArr, int *nSize, int bSearchAddress, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	return hand_out(err, app.history.data, app.history.count, sizeof(SHistoryRecord),
+		offsetof(SHistoryRecord, strAddress), bSearchAddress, HistoryArr, nSize);
+}
+
+/* POIs in user categories */
+
+static int find_category(const u16 *name)
+{
+	u16 key[60];
+	u16set(key, 60, name);
+	for (int i = 0; i < app.categories.count; i++)
+		if (u16eq(at(&app.categories, i), key))
+			return i;
+	return -1;
+}
+
+int AddPoiCategory2(SError **err, u16 **strCategory, u16 **strBitmapPath, u16 **strIsoCode, int MaxTime)
+{
+	u16 name[60];
+	REQUIRE_RUNNING(err);
+	if (!(*strCategory)[0] || find_category(*strCategory) >= 0)
+		return fail(err, E_ARGUMENT, "empty or existing category");
+	u16set(name, 60, *strCategory);
+	insert(&app.categories, app.categories.count, name);
+	return ok(err);
+}
+
+int DeletePoiCategory2(SError **err, u16 **strCategory, u16 **strIso, int MaxTime)
+{
+	int i = find_category(*strCategory);
+	REQUIRE_RUNNING(err);
+	if (i < 0)
+		return fail(err, E_NOT_FOUND, "unknown category");
+	for (int j = app.pois.count - 1; j >= 0; j--)
+		if (u16eq(((SPoi *)at(&app.pois, j))->strCategory, at(&app.categories, i)))
+			erase(&app.pois, j);
+	erase(&app.categories, i);
+	return ok(err);
+}
+
+int AddPoi2(SError **err, SPoi **Poi, int MaxTime)
+{
+	SPoi *poi = *Poi;
+	REQUIRE_RUNNING(err);
+	if (find_category(poi->strCategory) < 0)
+		return fail(err, E_NOT_FOUND, "unknown category");
+	fill_address(poi, poi->strAddress);
+	insert(&app.pois, app.pois.count, poi);
+	return ok(err);
+}
+
+int DeletePoi2(SError **err, SPoi **Poi, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	for (int i = 0; i < app.pois.count; i++)
+	{
+		SPoi *poi = at(&app.pois, i);
+		if (u16eq(poi->strName, (*Poi)->strName) && u16eq(poi->strCategory, (*Poi)->strCategory))
+		{
+			erase(&app.pois, i);
+			return ok(err);
+		}
+	}
+	return fail(err, E_NOT_FOUND, "unknown POI");
+}
+
+int MakeUserPoiVisible2(SError **err, int dwCategory, u16 **strCategory, int bShow, int MaxTime)
+{
+	char name[256];
+	REQUIRE_RUNNING(err);
+	if (find_category(*strCategory) < 0)
+		return fail(err, E_NOT_FOUND, "unknown category");
+	say("%s the POI category \"%s\" (%d)", bShow ? "shows" : "hides", utf8(*strCategory, name, sizeof name), dwCategory);
+	return ok(err);
+}
+
+int GetPoiList2(SError **err, void **PoiArr, int *nSize, u16 **strCategory, int bSearchAddress, int MaxTime)
+{
+	u16 key[60];
+	int n = 0;
+	REQUIRE_RUNNING(err);
+	u16set(key, 60, *strCategory);
+	SPoi *pois = malloc((app.pois.count + 1) * sizeof *pois);
+	for (int i = 0; i < app.pois.count; i++)
+		if (!key[0] || u16eq(((SPoi *)at(&app.pois, i))->strCategory, key))
+			pois[n++] = *(SPoi *)at(&app.pois, i);
+	int res = hand_out(err, pois, n, sizeof(SPoi), offsetof(SPoi, strAddress), bSearchAddress, PoiArr, nSize);
+	free(pois);
+	return res;
+}
+
+int FindNearbyPoi2(SError **err, SPoi **Poi, int CategoryNumber, u16 **strCategoryName, int lX, int lY, int MaxTime)
+{
+	LONGPOSITION from = { lX, lY };
+	SPoi *best = NULL;
+	double nearest = INFINITY;
+	u16 key[60];
+	REQUIRE_RUNNING(err);
+	u16set(key, 60, *strCategoryName);
+	for (int i = 0; i < app.pois.count; i++)
+	{
+		SPoi *poi = at(&app.pois, i);
+		double d = distance(from, poi->Location);
+		if ((key[0] ? u16eq(poi->strCategory, key) : poi->nCategory == CategoryNumber) && d < nearest)
+			best = poi, nearest = d;
+	}
+	if (!best)
+		return fail(err, E_NOT_FOUND, "no POI found");
+	**Poi = *best;
+	return ok(err);
+}
+
+/* Addresses: the stand-in has no map, only the places above. */
+
+int GetLocationInfo2(SError **err, LONGPOSITION Location, u16 **strAddress, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	address_at(Location, *strAddress, 1024);
+	return ok(err);
+}
+
+int LocationFromAddress2(SError **err, LONGPOSITION *Location, u16 **strAddress, int bPostal, int bValueMatch, int MaxTime)
+{
+	SWayPoint first;
+	REQUIRE_RUNNING(err);
+	if (!find_first(err, *strAddress, bValueMatch, &first))
+		return 0;
+	*Location = first.Location;
+	return 1;
+}
+
+static int address_list(SError **err, const u16 *text, int max, void **out, int *n)
+{
+	int count;
+	SWayPoint *found = find_places(text, 0, &count);
+	int res = count ? hand_out(err, found, count < max ? count : max, sizeof(SWayPoint), 0, 0, out, n)
+		: fail(err, E_NOT_FOUND, "address not found");
+	free(found);
+	return res;
+}
+
+int LocationFromAddressEx2(SError **err, u16 **Address, int bPostal, void **lpPositions, int *nCount, int dwMaxTime)
+{
+	REQUIRE_RUNNING(err);
+	return address_list(err, *Address, INT32_MAX, lpPositions, nCount);
+}
+
+int GetAddressList2(SError **err, u16 **lpszAddress, int bPostal, int nMaxCount, void **lpList, int *nCount, int dwMaxTime)
+{
+	REQUIRE_RUNNING(err);
+	return address_list(err, *lpszAddress, nMaxCount, lpList, nCount);
+}
+
+int ShowHierarchyDialog2(SError **err, u16 **Iso, u16 **City, u16 **Street, int bPostal, SWayPoint **Position, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	return find_first(err, (*Street)[0] ? *Street : *City, 0, *Position);
+}
+
+/* Map view and bitmaps */
+
+int ShowCoordinatesOnMap2(SError **err, LONGPOSITION Location, int Zoom, int bShowApplication, int MaxTime)
+{
+	u16 where[64];
+	char text[64];
+	REQUIRE_RUNNING(err);
+	format_position(Location, where, 64);
+	say("shows %s on the map at zoom %d (show %d)", utf8(where, text, sizeof text), Zoom, bShowApplication);
+	return ok(err);
+}
+
+int ShowRectangleOnMap2(SError **err, LONGRECT rect, int bShowApplication, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	if (rect.lLeft == rect.lRight || rect.lTop == rect.lBottom)
+		return fail(err, E_ARGUMENT, "rectangle has no area");
+	say("shows the rectangle (%d, %d) - (%d, %d) on the map (show %d)", rect.lLeft, rect.lTop, rect.lRight,
+		rect.lBottom, bShowApplication);
+	return ok(err);
+}
+
+static int find_bitmap(int id)
+{
+	for (int i = 0; i < app.bitmaps.count; i++)
+		if (*(int *)at(&app.bitmaps, i) == id)
+			return i;
+	return -1;
+}
+
+int AddBitmapToMap2(SError **err, u16 **strBitmapPath, int lX, int lY, int *nBitmapID, int MaxTime)
+{
+	char path[1024];
+	REQUIRE_RUNNING(err);
+	if (!(*strBitmapPath)[0])
+		return fail(err, E_ARGUMENT, "empty bitmap path");
+	*nBitmapID = ++app.last_bitmap;
+	insert(&app.bitmaps, app.bitmaps.count, nBitmapID);
+	say("places the bitmap %d \"%s\" at (%d, %d)", *nBitmapID, utf8(*strBitmapPath, path, sizeof path), lX, lY);
+	return ok(err);
+}
+
+int ShowBitmap2(SError **err, int nBitmapID, int bShow, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	if (find_bitmap(nBitmapID) < 0)
+		return fail(err, E_NOT_FOUND, "unknown bitmap");
+	say("%s the bitmap %d", bShow ? "shows" : "hides", nBitmapID);
+	return ok(err);
+}
+
+int MoveBitmap2(SError **err, int nBitmapID, int lX, int lY, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	if (find_bitmap(nBitmapID) < 0)
+		return fail(err, E_NOT_FOUND, "unknown bitmap");
+	say("moves the bitmap %d to (%d, %d)", nBitmapID, lX, lY);
+	return ok(err);
+}
+
+int RemoveBitmap2(SError **err, int nBitmapID, int MaxTime)
+{
+	int i = find_bitmap(nBitmapID);
+	REQUIRE_RUNNING(err);
+	if (i < 0)
+		return fail(err, E_NOT_FOUND, "unknown bitmap");
+	erase(&app.bitmaps, i);
+	say("removes the bitmap %d", nBitmapID);
+	return ok(err);
+}
+
+/* Navigation: a route is a list of points. */
+
+static int set_route(SError **err, const LONGPOSITION *points, int count, const u16 *finish, int Flags)
+{
+	char text[256];
+	clear(&app.route);
+	for (int i = 0; i < count; i++)
+		insert(&app.route, i, &points[i]);
+	raise_event(EVENT_ROUTE_COMPUTED, finish);
+	say("computes a route through %d points to \"%s\" (flags 0x%x)", count, utf8(finish, text, sizeof text), Flags);
+	return ok(err);
+}
+
+/* From the current fix, or without one from the destination itself, to the destination. */
+static int route_to(SError **err, LONGPOSITION destination, const u16 *finish, int Flags)
+{
+	LONGPOSITION points[2] = { app.has_fix ? app.fix.Location : destination, destination };
+	return set_route(err, points, 2, finish, Flags);
+}
+
+int StartNavigation2(SError **err, SWayPoint **Location, int Flags, int bShowApplication, int bSearchAddress, int MaxTime)
+{
+	SWayPoint *to = *Location;
+	REQUIRE_RUNNING(err);
+	fill_address(to, to->strAddress);
+	return route_to(err, to->Location, to->strAddress, Flags);
+}
+
+int NavigateToAddress2(SError **err, u16 **Address, int bPostal, int Flags, int bShowApplication, int MaxTime)
+{
+	SWayPoint to;
+	REQUIRE_RUNNING(err);
+	if (!find_first(err, *Address, 0, &to))
+		return 0;
+	return route_to(err, to.Location, to.strAddress, Flags);
+}
+
+int StopNavigation2(SError **err, int MaxTime)
+{
+	REQUIRE_RUNNING(err);
+	if (!app.route.count)
+		return fail(err, E_STATE, "no route");
+	clear(&app.route);
+	raise_event(EVENT_ROUTE_USERCANCEL, no_text);
+	return ok(err);
+}
+
+int GetRouteInfo2(SError **err, SRouteInfo **RouteInfo, int MaxTime)
+{
+	SRouteInfo *info = *RouteInfo;
+	LONGPOSITION *points = (LONGPOSITION *)app.route.data;
+	double metres = 0;
+	REQUIRE_RUNNING(err);
+	if (!app.route.count)
+		return fail(err, E_STATE, "no route");
+	for (int i = 1; i < app.route.count; i++)
+		metres += distance(points[i - 1], points[i]);
+	info->nDistance = (int32_t)lround(metres);
+	info->nTime = (int32_t)lround(metres / (50 / 3.6));
+	info->Start = points[0];
+	info->Finish = points[app.route.count - 1];
+	return ok(err);
+}
+
+/* Itineraries */
+
+static itinerary *find_itinerary(SError **err, const u16 *name)
+{
+	u16 key[120];
+	u16set(key, 120, name);
+	for (int i = 0; i < app.itineraries.count; i++)
+		if (u16eq(((itinerary *)at(&app.itineraries, i))->name, key))
+			return at(&app.itineraries, i);
+	fail(err, E_NOT_FOUND, "unknown itinerary");
+	return NULL;
+}
+
+int AddItinerary2(SError **err, SStopOffPoint **PointArr, int nSize, u16 **strItineraryName, int MaxTime)
+{
+	itinerary *it;
+	REQUIRE_RUNNING(err);
+	if (!(*strItineraryName)[0])
+		return fail(err, E_ARGUMENT, "empty itinerary name");
+	if (!(it = find_itinerary(err, *strItineraryName)))
+	{
+		itinerary added = { .points.size = sizeof(SStopOffPoint) };
+		u16set(added.name, 120, *strItineraryName);
+		insert(&app.itineraries, app.itineraries.count, &added);
+		it = at(&app.itineraries, app.itineraries.count - 1);
+	}
+	clear(&it->points);
+	for (int i = 0; i < nSize; i++)
+		insert(&it->points, i, &(*PointArr)[i]);
+	return ok(err);
+}
+
+int AddEntryToItinerary2(SError **err, u16 **strItineraryName, SStopOffPoint **StopOffPoint, int nIndex, int MaxTime)
+{
+	itinerary *it;
+	REQUIRE_RUNNING(err);
+	if (!(it = find_itinerary(err, *strItineraryName)))
+		return 0;
+	if (nIndex < 0 || nIndex > it->points.count)
+		return fail(err, E_ARGUMENT, "entry index out of range");
+	fill_address(*StopOffPoint, (*StopOffPoint)->strAddress);
+	insert(&it->points, nIndex, *StopOffPoint);
+	return ok(err);
+}
+
+int DeleteEntryInItinerary2(SError **err, u16 **strItineraryName, int nIndex, int MaxTime)
+{
+	itinerary *it;
+	REQUIRE_RUNNING(err);
+	if (!(it = find_itinerary(err, *strItineraryName)))
+		return 0;
+	if (nIndex < 0 || nIndex >= it->points.count)
+		return fail(err, E_ARGUMENT, "entry index out of range");
+	erase(&it->points, nIndex);
+	return ok(err);
+}
+
+int DeleteItinerary2(SError **err, u16 **strItineraryName, int MaxTime)
+{
+	itinerary *it;
+	REQUIRE_RUNNING(err);
+	if (!(it = find_itinerary(err, *strItineraryName)))
+		return 0;
+	clear(&it->points);
+	erase(&app.itineraries, (int)(it - (itinerary *)app.itineraries.data));
+	return ok(err);
+}
+
+int GetItineraryList2(SError **err, u16 **strItineraryName, void **PointsArr, int *nWayPointsCount, int MaxTime)
+{
+	itinerary *it;
+	REQUIRE_RUNNING(err);
+	if (!(it = find_itinerary(err, *strItineraryName)))
+		return 0;
+	hand_out(err, it->points.data, it->points.count, sizeof(SStopOffPoint), 0, 0, PointsArr, nWayPointsCount);
+	SStopOffPoint *points = *PointsArr;
+	for (int i = 0; i < *nWayPointsCount; i++)
+		points[i].nPointType = i == 0 ? 0 : i == *nWayPointsCount - 1 ? 2 : 1;
+	return 1;
+}
+
+int SetRoute2(SError **err, u16 **strItineraryName, int Flags, int bShowApplication, int MaxTime)
+{
+	itinerary *it;
+	REQUIRE_RUNNING(err);
+	if (!(it = find_itinerary(err, *strItineraryName)))
+		return 0;
+	if (!it->points.count)
+		return fail(err, E_STATE, "itinerary is empty");
+	SStopOffPoint *stops = (SStopOffPoint *)it->points.data, *finish = &stops[it->points.count - 1];
+	LONGPOSITION *points = malloc(it->points.count * sizeof *points);
+	for (int i = 0; i < it->points.count; i++)
+		points[i] = stops[i].Location;
+	int res = set_route(err, points, it->points.count, label(finish->strName, finish->strAddress), Flags);
+	free(points);
+	return res;
 }
