@@ -718,7 +718,10 @@ static SWayPoint *find_places(const u16 *text, int whole, int *count)
 	SWayPoint *found = calloc(n + 1, sizeof *found);
 	*count = 0;
 	if (parse_position(text, &found[0].Location))
-		format_position(found[(*count)++].Location, found[0].strAddress, 120);
+	{
+		format_position(found[0].Location, found[0].strAddress, 120);
+		*count = 1;
+	}
 	for (int i = 0; i < n; i++)
 		if (matches(p[i].name, text, whole) || matches(p[i].address, text, whole))
 		{
