@@ -21,6 +21,28 @@ namespace ApplicationAPI.Tests
 		}
 
 		[Fact]
+		public void InitApiSoonAfterCloseApiLeavesOnePollingThread()
+		{
+			CApplicationAPI.CloseApi();
+			int active = 0, most = 0, calls = 0;
+			Assert.Equal(1, CApplicationAPI.InitApi("application", (nEventID, strData) =>
+			{
+				most = Math.Max(most, Interlocked.Increment(ref active));
+				Thread.Sleep(150);
+				Interlocked.Decrement(ref active);
+				Interlocked.Increment(ref calls);
+			}));
+
+			foreach (string language in new[] { "Slovak", "Czech", "German", "Polish" })
+			{
+				SChangeOption option = new SChangeOption { strLanguage = language };
+				Assert.Equal(1, CApplicationAPI.ChangeApplicationOptions(out SError error, ref option, 0));
+			}
+			Thread.Sleep(1500);
+			Assert.Equal((1, 4), (most, calls));
+		}
+
+		[Fact]
 		public void ApplicationIsControlledWhileRunning()
 		{
 			Assert.Equal(1, CApplicationAPI.IsApplicationRunning(0));

@@ -52,14 +52,9 @@ namespace ApplicationAPI.Tests
 			throw new Xunit.Sdk.XunitException($"no event {id}; got [{string.Join(", ", Events)}]");
 		}
 
-		/// <summary>
-		/// The polling thread may run once more after CloseApi, for up to about 100 ms: wait it out
-		/// before the next test calls InitApi again.
-		/// </summary>
 		public static void Close()
 		{
 			CApplicationAPI.CloseApi();
-			Thread.Sleep(250);
 		}
 
 		public void Dispose()

@@ -340,12 +340,14 @@ namespace ApplicationAPI
 		}
 
 		/// <summary>
-		/// The path buffer passed to run_drive2 is never freed in this method.
+		/// The path buffer passed to run_drive2 is freed whatever the result.
 		/// </summary>
 		public static int RunApplication(string strPath, int nLeft, int nTop, int nWidth, int nHeight)
 		{
 			IntPtr strParameter = StringToPointer(strPath);
-			return RunApplication(ref strParameter, nLeft, nTop, nWidth, nHeight);
+			int ok = RunApplication(ref strParameter, nLeft, nTop, nWidth, nHeight);
+			FreeMemory(strParameter);
+			return ok;
 		}
 
         public static int RunApplication(string strPath)
@@ -1475,9 +1477,12 @@ namespace ApplicationAPI
 
 		public static int CloseApi()
 		{
-			// exitEvent is only a plain static field shared with the polling thread. That thread
-			// may run one more iteration, including a handler call, after close_api returns.
+			// exitEvent is only a plain static field shared with the polling thread. CloseApi waits
+			// for that thread to end, unless the handler itself calls it, so that a later InitApi
+			// starts the only one.
 			exitEvent = 1;
+			if (thread != null && thread != Thread.CurrentThread)
+				thread.Join();
 			return close_api();
 		}
 
