@@ -141,7 +141,7 @@ namespace ApplicationAPI.Tests
 		[Fact]
 		public void InitApiWithAnEmptyPathFailsAndStartsNoPolling()
 		{
-			Close();
+			CApplicationAPI.CloseApi();
 			Assert.Equal(1, CApplicationAPI.RunApplication("application"));
 			Assert.Equal(1, CApplicationAPI.EndApplication(out SError error, 0));
 

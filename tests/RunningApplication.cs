@@ -52,14 +52,9 @@ namespace ApplicationAPI.Tests
 			throw new Xunit.Sdk.XunitException($"no event {id}; got [{string.Join(", ", Events)}]");
 		}
 
-		public static void Close()
-		{
-			CApplicationAPI.CloseApi();
-		}
-
 		public void Dispose()
 		{
-			Close();
+			CApplicationAPI.CloseApi();
 		}
 	}
 }
