@@ -424,7 +424,7 @@ namespace ApplicationAPI
 
 		public static unsafe int GetFavoritesList(out SError Error, out SPoi[] FavoriteArr, bool bSearchAddress, int MaxTime)
 		{
-			void * lpPointer = null;
+			void * lpList = null;
 			int nFavoritesCount = 0;
 
 			Error = new SError();
@@ -433,20 +433,20 @@ namespace ApplicationAPI
 
 			int isearch = bSearchAddress ? 1 : 0;
 
-			int res = GetFavoritesList(ref strError, out lpPointer, ref nFavoritesCount, isearch, MaxTime);
+			int res = GetFavoritesList(ref strError, out lpList, ref nFavoritesCount, isearch, MaxTime);
 
 			// This runs even when the call failed. nFavoritesCount stays 0 in that case, which
 			// gives an empty array. The list memory is allocated by the native side and is freed
 			// here with FreeMemory.
-			parse_struct_array(lpPointer, out FavoriteArr, nFavoritesCount);
+			parse_struct_array(lpList, out FavoriteArr, nFavoritesCount);
 
 			Error.ReadUnmanaged(strError);
 
 			FreeMemory(strError);
 
-			if (lpPointer != null)
+			if (lpList != null)
 			{
-				FreeMemory(lpPointer);
+				FreeMemory(lpList);
 			}
 
 			return res;
@@ -598,17 +598,17 @@ namespace ApplicationAPI
 			}
 
 			IntPtr strError = AllocMemory(244);
-			IntPtr strNewPath = StringToPointer(strCategory);
+			IntPtr strCat = StringToPointer(strCategory);
 			IntPtr strBitmap = StringToPointer(strBitmapPath);
 			IntPtr strIso = StringToPointer(strIsoCode);
 
-			int res = AddPoiCategory(ref strError, ref strNewPath, ref strBitmap, ref strIso, MaxTime);
+			int res = AddPoiCategory(ref strError, ref strCat, ref strBitmap, ref strIso, MaxTime);
 
 			Error.ReadUnmanaged(strError);
 
 			FreeMemory(strError);
 			FreeMemory(strBitmap);
-			FreeMemory(strNewPath);
+			FreeMemory(strCat);
 			FreeMemory(strIso);
 
 			return res;
@@ -995,14 +995,14 @@ namespace ApplicationAPI
 			}
 
 			IntPtr strError = AllocMemory(244);
-			IntPtr strPoint = StringToPointer(strMessage);
+			IntPtr strNewMessage = StringToPointer(strMessage);
 
-			int res = ShowMessage(ref strError, ref strPoint, nButtons, iWait, iShow, ref nUserFeedback, MaxTime);
+			int res = ShowMessage(ref strError, ref strNewMessage, nButtons, iWait, iShow, ref nUserFeedback, MaxTime);
 
 			Error.ReadUnmanaged(strError);
 
 			FreeMemory(strError);
-			FreeMemory(strPoint);
+			FreeMemory(strNewMessage);
 
 			return res;
 		}
@@ -1283,16 +1283,16 @@ namespace ApplicationAPI
 			IntPtr strError = AllocMemory(244);
 			IntPtr strPoi = AllocMemory(612);
 
-			IntPtr strName = StringToPointer(strCategoryName); 
+			IntPtr strCat = StringToPointer(strCategoryName); 
 
-			int res = FindNearbyPoi(ref strError, ref strPoi, CategoryNumber, ref strName, lX, lY, MaxTime);
+			int res = FindNearbyPoi(ref strError, ref strPoi, CategoryNumber, ref strCat, lX, lY, MaxTime);
 
 			Error.ReadUnmanaged(strError);
 			Poi.ReadUnmanaged(strPoi);
 
 			FreeMemory(strError);
 			FreeMemory(strPoi);
-			FreeMemory(strName);
+			FreeMemory(strCat);
 
 			return res;
 		}
