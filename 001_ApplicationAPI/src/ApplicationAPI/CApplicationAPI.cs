@@ -27,8 +27,7 @@ namespace ApplicationAPI
 
 		private static unsafe IntPtr AllocMemory(int nSize)
 		{
-			void * ptr = allocMemory(nSize);
-			return (IntPtr)ptr;
+			return (IntPtr)allocMemory(nSize);
 		}
 
 		[DllImport("ApplicationAPI.dll", EntryPoint = "FreeMemory", CharSet = CharSet.Unicode)]
