@@ -1,8 +1,8 @@
 namespace ApplicationAPI
 {
 	/// <summary>
-	/// Values are fixed numeric codes, not sequential; 1104 is unused, and EVENT_APP_ERROR at 1200
-	/// sits after the menu codes in declaration order only.
+	/// Values are fixed numeric codes, not sequential; 1104 is unused, and EVENT_APP_ERROR (1200)
+	/// is declared before the menu codes (1150 to 1161) although its value is higher.
 	/// </summary>
 	public enum ApplicationEvents
 	{
